@@ -1,0 +1,32 @@
+namespace HexedRisk;
+
+internal enum HexId : byte
+{
+    GlassCannon = 0,
+    GetExcited = 1,
+    Minionmancer = 2,
+    Earthwake = 3,
+    Dropkick = 4,
+    TapDancer = 5,
+    DoubleTap = 6,
+    MagicMissile = 7,
+    InfernalConduit = 8,
+    CircleOfDeath = 9,
+    ShowYourSword = 10,
+    ShrinkEngine = 11,
+    ToothFairy = 12,
+    Goliath = 13,
+    NearDeathInsight = 14,
+    TankEngine = 15,
+    EtherealWeapon = 16,
+    Vulnerability = 17,
+    BackToBasics = 18,
+    GiantSlayer = 19,
+    Firebrand = 20,
+    PandorasBox = 21,
+    MysticPunch = 22,
+    Archmage = 23,
+    TransmuteChaos = 24,
+    TransmutePrismatic = 25,
+    TransmuteGold = 26,
+}
