@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using R2API.Networking.Interfaces;
-using RoR2.Networking;
 using UnityEngine;
 using UnityEngine.Networking;
 

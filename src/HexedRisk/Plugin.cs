@@ -7,7 +7,6 @@ using R2API;
 using R2API.Networking;
 using R2API.Networking.Interfaces;
 using RoR2;
-using RoR2.ContentManagement;
 using UnityEngine;
 using UnityEngine.Networking;
 

@@ -8,12 +8,7 @@ using R2API.Networking.Interfaces;
 using UnityEngine.Networking;
 using BepInEx;
 using UnityEngine;
-using KinematicCharacterController;
 using RoR2;
-using RoR2.Orbs;
-using RoR2.Skills;
-using RoR2.Projectile;
-using RoR2.UI;
 
 
 
