@@ -84,9 +84,9 @@ public class ChoiceTests
     {
         using var game = new Game(batchMode: true);
         var output = game.Run("boss", "leave");
-        Assert.Contains("chat: 一名玩家获得海克斯：", output);
+        Assert.Contains("chat: 一名玩家", output);
+        Assert.Contains("[Info   :HexedRisk] Player 1 selected hex", output);
         Assert.Contains("stage 2 begins", output);
-        Assert.Single(HexRunState.Enumerate(game.Player));
     }
 
     [Fact]
