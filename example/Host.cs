@@ -61,13 +61,13 @@ public sealed class Host : IDisposable
         master.SpawnBody(default);
     }
 
-    internal void Join(NetworkConnection connection)
+    private void Join(NetworkConnection connection)
     {
         _out.WriteLine("player 2 joined");
         AddPlayer(2, connection);
     }
 
-    internal void Leave(NetworkConnection connection)
+    private void Leave(NetworkConnection connection)
     {
         _out.WriteLine(NetworkServer.active ? "player 2 left" : "the host left");
         var master = Player(2);

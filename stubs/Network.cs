@@ -34,7 +34,7 @@ namespace UnityEngine.Networking
 
     public static class NetworkServer
     {
-        public static bool active { get; private set; } = true;
+        public static bool active { get; set; } = true;
         public static event Action<NetworkConnection> onConnect, onDisconnect;
         internal static readonly List<NetworkConnection> Connections = new();
         internal static NetworkConnection ToServer;

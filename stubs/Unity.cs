@@ -31,12 +31,12 @@ namespace Stubs
             Input.Down.Clear();
             Input.Down.UnionWith(Pressed);
             Pressed.Clear();
-            UnityEngine.Networking.NetworkServer.Poll();
             foreach (var b in Unstarted.ToArray())
             {
                 Unstarted.Remove(b);
                 if (b != null) Call(b, "Start");
             }
+            UnityEngine.Networking.NetworkServer.Poll();
             Each("FixedUpdate");
             Each("Update");
             foreach (var c in Coroutines.ToArray())

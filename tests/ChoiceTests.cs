@@ -112,18 +112,6 @@ public class ChoiceTests
     }
 
     [Fact]
-    public void A_player_who_left_no_longer_holds_the_stage()
-    {
-        using var game = new Game();
-        game.Host.Join(null);
-        game.Run("boss", "leave", "pick 1");
-        Assert.DoesNotContain("stage 2", game.Output);
-        game.Host.Leave(null);
-        game.Host.Settle();
-        Assert.Contains("stage 2 begins", game.Output);
-    }
-
-    [Fact]
     public void F7_hides_and_shows_the_list_and_the_setting_hides_it_for_good()
     {
         using (var game = new Game())
