@@ -24,8 +24,10 @@ namespace BepInEx
     public sealed class BepInDependency : Attribute
     {
         public enum DependencyFlags { HardDependency = 1, SoftDependency = 2 }
-        public string DependencyGUID { get; }
-        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency) => this.DependencyGUID = DependencyGUID;
+
+        public BepInDependency(string DependencyGUID, DependencyFlags Flags = DependencyFlags.HardDependency)
+        {
+        }
     }
 
     public abstract class BaseUnityPlugin : MonoBehaviour

@@ -15,7 +15,7 @@ namespace UnityEngine
 
     public sealed class Font : Object
     {
-        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new() { name = fontnames[0] };
+        public static Font CreateDynamicFontFromOSFont(string[] fontnames, int size) => new();
     }
 
     public enum TextAnchor { UpperLeft, MiddleCenter }
@@ -24,8 +24,9 @@ namespace UnityEngine
 
     public sealed class RectOffset
     {
-        public int left, right, top, bottom;
-        public RectOffset(int left, int right, int top, int bottom) { this.left = left; this.right = right; this.top = top; this.bottom = bottom; }
+        public RectOffset(int left, int right, int top, int bottom)
+        {
+        }
     }
 
     public sealed class GUIStyleState

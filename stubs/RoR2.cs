@@ -443,11 +443,11 @@ namespace RoR2
             var victim = info.victimObject != null ? info.victimObject.GetComponent<HealthComponent>() : null;
             if (victim == null || !victim.alive) return;
             var controller = info.victimObject.GetComponent<DotController>() ?? info.victimObject.AddComponent<DotController>();
-            var ticks = Mathf.Max(1, Mathf.FloorToInt(info.duration / Interval + .001f));
+            var ticks = Mathf.Max(1, Mathf.FloorToInt(info.duration / Interval));
             var attacker = info.attackerObject != null ? info.attackerObject.GetComponent<CharacterBody>() : null;
             var total = info.totalDamage ?? info.damageMultiplier * (attacker != null ? attacker.damage : 0f) * info.duration;
             controller._dots.Add((info.attackerObject, info.dotIndex, total / ticks));
-            for (var i = 1; i <= ticks; i++) controller._ticks.Add((controller._dots.Count - 1, Time.fixedTime + i * Interval - .001f));
+            for (var i = 1; i <= ticks; i++) controller._ticks.Add((controller._dots.Count - 1, Time.fixedTime + i * Interval));
             Engine.Out.WriteLine($"burn: {victim.name} for {info.duration:0.##} s, {total:0.##} in all");
         }
 
