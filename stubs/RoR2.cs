@@ -435,8 +435,7 @@ namespace RoR2
     {
         public enum DotIndex { None = -1, Burn, StrongerBurn }
         private const float Interval = .5f;
-        private readonly List<(GameObject attacker, DotIndex index, float perTick)> _dots = new();
-        private readonly List<(int dot, float at)> _ticks = new();
+        private readonly List<(GameObject attacker, DotIndex index, float damage, float at)> _ticks = new();
 
         public static void InflictDot(ref InflictDotInfo info)
         {
@@ -446,8 +445,7 @@ namespace RoR2
             var ticks = Mathf.Max(1, Mathf.FloorToInt(info.duration / Interval));
             var attacker = info.attackerObject != null ? info.attackerObject.GetComponent<CharacterBody>() : null;
             var total = info.totalDamage ?? info.damageMultiplier * (attacker != null ? attacker.damage : 0f) * info.duration;
-            controller._dots.Add((info.attackerObject, info.dotIndex, total / ticks));
-            for (var i = 1; i <= ticks; i++) controller._ticks.Add((controller._dots.Count - 1, Time.fixedTime + i * Interval));
+            for (var i = 1; i <= ticks; i++) controller._ticks.Add((info.attackerObject, info.dotIndex, total / ticks, Time.fixedTime + i * Interval));
             Engine.Out.WriteLine($"burn: {victim.name} for {info.duration:0.##} s, {total:0.##} in all");
         }
 
@@ -456,8 +454,7 @@ namespace RoR2
             foreach (var tick in _ticks.Where(t => t.at <= Time.fixedTime).ToArray())
             {
                 _ticks.Remove(tick);
-                var dot = _dots[tick.dot];
-                GetComponent<HealthComponent>().TakeDamage(new DamageInfo { attacker = dot.attacker, damage = dot.perTick, dotIndex = dot.index, procCoefficient = 0f, position = transform.position });
+                GetComponent<HealthComponent>().TakeDamage(new DamageInfo { attacker = tick.attacker, damage = tick.damage, dotIndex = tick.index, procCoefficient = 0f, position = transform.position });
             }
         }
     }
