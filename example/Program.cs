@@ -10,7 +10,7 @@ using Stubs;
 var batchMode = args.Contains("-batchmode");
 var words = args.Where(a => a != "-batchmode").ToArray();
 var mode = words.FirstOrDefault();
-var address = mode == "client" && words.Length > 2 ? words[1] : "127.0.0.1";
+var address = mode == "client" && words.Length > 1 ? words[1] : "127.0.0.1";
 var port = words.Length > 1 && int.TryParse(words[^1], out var given) ? given : 7777;
 Console.OutputEncoding = System.Text.Encoding.UTF8;
 using var host = new Host(Console.Out, batchMode, mode, address, port);

@@ -131,6 +131,20 @@ public class CoopTests
     }
 
     [Fact]
+    public void A_client_given_only_an_address_connects_to_it_on_the_default_port()
+    {
+        new Game().Dispose();
+        var listener = new TcpListener(IPAddress.Parse("127.0.0.2"), 7777); // this machine, but not the default address
+        listener.Start();
+        try
+        {
+            using var client = new Proc("client", "127.0.0.2");
+            Assert.True(listener.Pending());
+        }
+        finally { listener.Stop(); }
+    }
+
+    [Fact]
     public void A_client_who_quits_no_longer_holds_the_stage()
     {
         var (host, client) = Start();

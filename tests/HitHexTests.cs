@@ -46,7 +46,12 @@ public class HitHexTests
         game.Choose(HexId.DoubleTap);
         game.Run("spawn 100000");
         Assert.Equal(1, Count(game.Run("hit primary"), "on-hit:"));
-        Assert.Equal(2, Count(game.Run("hit primary crit"), "on-hit:"));
+        // The game's own on-hit follow-up crits as well, so it is repeated too; the repeat itself is not.
+        Assert.Equal(3, Count(game.Run("hit primary crit"), "on-hit:"));
+        // The repeat's proc mark stays off the original hit: with Mystic Punch, a crit that kills cuts no cooldown.
+        game.Choose(HexId.MysticPunch);
+        game.Run("spawn 1 1", "skill special", "hit primary crit");
+        Assert.InRange(Cooldown(game, "special"), 9.8f, 10f);
     }
 
     [Fact]
@@ -96,6 +101,10 @@ public class HitHexTests
         Assert.Equal(1, Count(game.Run("hit secondary"), "on-hit:"));
         Assert.Equal(1, Count(game.Run("hit equipment"), "on-hit:"));
         Assert.Equal(2, Count(game.Run("wait 0.5", "hit secondary"), "on-hit:"));
+        // The repeat's proc mark stays off the original hit: with Mystic Punch, a skill hit that kills cuts no cooldown.
+        game.Choose(HexId.MysticPunch);
+        game.Run("spawn 1 1", "skill special", "hit secondary");
+        Assert.InRange(Cooldown(game, "special"), 9.8f, 10f);
     }
 
     [Fact]

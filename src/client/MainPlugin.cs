@@ -178,9 +178,10 @@ namespace HexedRisk
             ProcChainMask mask = report.damageInfo.procChainMask;
             if (GetStacks(attacker.master, HexId.DoubleTap) == 0 || !report.damageInfo.crit || mask.HasProc(DoubleTapProc)) return;
             mask.AddProc(DoubleTapProc);
-            var again = report.damageInfo;
+            var again = report.damageInfo; var before = again.procChainMask;
             again.procChainMask = mask;
             GlobalEventManager.instance.OnHitEnemy(again, report.victimBody.gameObject);
+            again.procChainMask = before;
         }
         private static void HandleMagicMissile(DamageReport report, CharacterBody attacker)
         {
@@ -246,8 +247,9 @@ namespace HexedRisk
             if (GetStacks(attacker.master, HexId.EtherealWeapon) == 0 || !IsSkillDamage(report.damageInfo) || report.damageInfo.procChainMask.HasProc(EtherealWeaponProc)) return;
             var key = (attacker, report.victim); if (EtherealReadyAt.TryGetValue(key, out float next) && next > Time.fixedTime) return;
             EtherealReadyAt[key] = Time.fixedTime + .5f;
-            var again = report.damageInfo; var mask = again.procChainMask; mask.AddProc(EtherealWeaponProc); again.procChainMask = mask; again.procCoefficient = Mathf.Max(1f, again.procCoefficient);
+            var again = report.damageInfo; var mask = again.procChainMask; var (before, coefficient) = (mask, again.procCoefficient); mask.AddProc(EtherealWeaponProc); again.procChainMask = mask; again.procCoefficient = Mathf.Max(1f, again.procCoefficient);
             GlobalEventManager.instance.OnHitEnemy(again, report.victimBody.gameObject);
+            again.procChainMask = before; again.procCoefficient = coefficient;
         }
         private static void HandleFirebrand(DamageReport report, CharacterBody attacker)
         {
