@@ -259,8 +259,8 @@ namespace HexedRisk
         }
         private static void HandleMysticPunch(DamageReport report, CharacterBody attacker)
         {
-            bool flinger = report.damageInfo.procChainMask.mask != 0 || (report.damageInfo.procCoefficient < 1f && report.damageInfo.damageType.damageSource == DamageSource.NoneSpecified);
-            if (GetStacks(attacker.master, HexId.MysticPunch) == 0 || !flinger) return;
+            bool fromOnHitEffect = report.damageInfo.procChainMask.mask != 0 || (report.damageInfo.procCoefficient < 1f && report.damageInfo.damageType.damageSource == DamageSource.NoneSpecified);
+            if (GetStacks(attacker.master, HexId.MysticPunch) == 0 || !fromOnHitEffect) return;
             float now = Time.fixedTime; var entry = MysticPunchWindows.TryGetValue(attacker, out var active) && active.EndTime > now ? active : new TriggerWindow(0, now + 1f);
             if (entry.Count >= 4) return;
             MysticPunchWindows[attacker] = new TriggerWindow(entry.Count+1, entry.EndTime);
@@ -323,18 +323,18 @@ namespace HexedRisk
         internal static void FixedUpdate()
         {
             if (ExcitedUntil.Count == 0 && TapDancerStates.Count == 0) return;
-            var expiredExcited = new List<CharacterBody>();
+            var expired = new List<CharacterBody>();
             foreach (var entry in ExcitedUntil)
-                if (entry.Key == null || entry.Value <= Time.fixedTime) expiredExcited.Add(entry.Key);
-            foreach (var body in expiredExcited)
+                if (entry.Key == null || entry.Value <= Time.fixedTime) expired.Add(entry.Key);
+            foreach (var body in expired)
             {
                 ExcitedUntil.Remove(body);
                 if (body != null) body.RecalculateStats();
             }
-            expiredExcited.Clear();
+            expired.Clear();
             foreach (var entry in TapDancerStates)
-                if (entry.Key == null || entry.Value.EndTime <= Time.fixedTime) expiredExcited.Add(entry.Key);
-            foreach (var body in expiredExcited)
+                if (entry.Key == null || entry.Value.EndTime <= Time.fixedTime) expired.Add(entry.Key);
+            foreach (var body in expired)
             {
                 TapDancerStates.Remove(body);
                 if (body != null) body.RecalculateStats();
