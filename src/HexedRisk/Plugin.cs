@@ -66,7 +66,7 @@ public sealed class Plugin : BaseUnityPlugin
         On.RoR2.HealthComponent.TakeDamageProcess += HexRunState.OnTakeDamageProcess;
         On.RoR2.Stage.BeginAdvanceStage += OnBeginAdvanceStage;
 
-        Log.LogInfo("HexedRisk 1.0.1 loaded.");
+        Log.LogInfo($"{PluginName} {PluginVersion} loaded.");
     }
 
     private void OnDestroy()
@@ -173,7 +173,6 @@ public sealed class Plugin : BaseUnityPlugin
         _pendingDestination = destinationScene;
         _pendingPlayers.Clear();
 
-        int rerolls;
         foreach (var networkUser in NetworkUser.readOnlyInstancesList)
         {
             var master = networkUser?.master;
@@ -188,7 +187,7 @@ public sealed class Plugin : BaseUnityPlugin
             return;
         }
 
-        rerolls = Mathf.Clamp(_rerollsPerStage.Value, 0, 99);
+        var rerolls = Mathf.Clamp(_rerollsPerStage.Value, 0, 99);
         foreach (var networkUser in NetworkUser.readOnlyInstancesList)
         {
             var master = networkUser?.master;
